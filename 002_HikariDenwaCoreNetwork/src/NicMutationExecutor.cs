@@ -8,9 +8,9 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Privevio.NicState.Coordination;
-using Privevio.NicState.Contracts;
-using Privevio.NicState.Validation;
+using Rtk.NicState.Coordination;
+using Rtk.NicState.Contracts;
+using Rtk.NicState.Validation;
 
 namespace HikariDenwa.Core.Network;
 
