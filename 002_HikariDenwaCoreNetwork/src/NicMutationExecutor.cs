@@ -30,8 +30,9 @@ public static class NicMutationCommandBuilder
         // NicId checked above. -IncludeHidden lets hidden adapters match too, and only the first
         // match is used.
         script.AppendLine($"$a = Get-NetAdapter -IncludeHidden | Where-Object {{ ([string]$_.InterfaceGuid).Trim('{{','}}').ToLowerInvariant() -eq '{plan.NicId}' }} | Select-Object -First 1;");
-        // Exit code 3 means the adapter is missing, which keeps it apart from a failing step.
-        script.AppendLine("if (-not $a) { Write-Error 'target adapter not found'; exit 3 };");
+        // Exit code 3 means the adapter is missing, which keeps it apart from a failing step. The
+        // error is written with Continue, since under 'Stop' it would end the script with 1 first.
+        script.AppendLine("if (-not $a) { Write-Error 'target adapter not found' -ErrorAction Continue; exit 3 };");
         // The interface index is read once, and every step after this addresses the adapter
         // through $i.
         script.AppendLine("$i = [int]$a.ifIndex;");
