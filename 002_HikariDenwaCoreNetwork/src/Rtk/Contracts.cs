@@ -90,19 +90,17 @@ public sealed record ObservedValues
     public required List<string> DnsServers { get; init; }
 }
 
-public sealed record SnapshotFamily4
+/// <summary>One address family of a snapshot: its settings, DNS and what was observed.</summary>
+public abstract record SnapshotFamily<TIp> where TIp : SnapshotIp4
 {
-    public required SnapshotIp4 Ip { get; init; }
+    public required TIp Ip { get; init; }
     public required SnapshotDns Dns { get; init; }
     public required Item<ObservedValues> Observed { get; init; }
 }
 
-public sealed record SnapshotFamily6
-{
-    public required SnapshotIp6 Ip { get; init; }
-    public required SnapshotDns Dns { get; init; }
-    public required Item<ObservedValues> Observed { get; init; }
-}
+public sealed record SnapshotFamily4 : SnapshotFamily<SnapshotIp4>;
+
+public sealed record SnapshotFamily6 : SnapshotFamily<SnapshotIp6>;
 
 public sealed record NicSnapshot
 {
