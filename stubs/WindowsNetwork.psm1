@@ -12,12 +12,14 @@ function Read-State { Get-Content -Raw -LiteralPath $env:NETSTATE_FILE | Convert
 function Save-State($s) { $s | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath $env:NETSTATE_FILE -Encoding utf8NoBOM }
 
 # Writes an error the way the calling script asked for: -ErrorAction if given, else the caller's
-# $ErrorActionPreference (a module function does not see the caller's preference by itself).
-function Fail($cmd, [string]$message) {
+# $ErrorActionPreference (a module function does not see the caller's preference by itself), with
+# the error category Windows gives (ObjectNotFound for a filtered query that matches nothing).
+function Fail($cmd, [string]$message, [string]$category = 'NotSpecified') {
   $bound = $cmd.MyInvocation.BoundParameters
   $pref = if ($bound.ContainsKey('ErrorAction')) { "$($bound['ErrorAction'])" } else { "$($cmd.SessionState.PSVariable.GetValue('ErrorActionPreference'))" }
-  if ($pref -eq 'Stop') { throw $message }
-  if ($pref -notin 'SilentlyContinue', 'Ignore') { $cmd.WriteError([Management.Automation.ErrorRecord]::new([Exception]::new($message), 'StandIn', 'NotSpecified', $null)) }
+  $record = [Management.Automation.ErrorRecord]::new([Exception]::new($message), 'StandIn', $category, $null)
+  if ($pref -eq 'Stop') { throw $record }
+  if ($pref -notin 'SilentlyContinue', 'Ignore') { $cmd.WriteError($record) }
 }
 
 function Family([string]$address) { if ($address.Contains(':')) { 'IPv6' } else { 'IPv4' } }
@@ -157,7 +159,7 @@ function Get-NetRoute {
   [CmdletBinding()] param([string]$InterfaceAlias, [int]$InterfaceIndex, [string]$AddressFamily, [string]$DestinationPrefix, [string]$PolicyStore)
   $s = Read-State
   $indexes = @(Select-Adapter $PSCmdlet $s $InterfaceAlias $InterfaceIndex | ForEach-Object { $_.ifIndex })
-  foreach ($r in $s.routes) {
+  $found = @(foreach ($r in $s.routes) {
     if ($r.ifIndex -notin $indexes -or ($PolicyStore -eq 'PersistentStore' -and -not $r.persistent)) { continue }
     if (($AddressFamily -and (Family $r.DestinationPrefix) -ne $AddressFamily) -or ($DestinationPrefix -and $r.DestinationPrefix -ne $DestinationPrefix)) { continue }
     [pscustomobject]@{
@@ -165,7 +167,10 @@ function Get-NetRoute {
       NextHop = $r.NextHop; RouteMetric = $r.RouteMetric; Protocol = $r.Protocol; Publish = $r.Publish
       ValidLifetime = (Lifetime $r.ValidLifetime); PreferredLifetime = (Lifetime $r.PreferredLifetime)
     }
-  }
+  })
+  # Like the CIM cmdlet, a filtered query that matches nothing is an ObjectNotFound error.
+  if ($found.Count -eq 0 -and $PSBoundParameters.Count -gt 0) { Fail $PSCmdlet 'No matching MSFT_NetRoute objects found.' 'ObjectNotFound'; return }
+  $found
 }
 
 function New-NetRoute {

@@ -34,8 +34,9 @@ public sealed class NicStateReader : INicStateReader
     /// interface block nulls every flag and records interfaceError, so one missing or unrecognised
     /// flag from Flag makes all of them unknown together. Manual routes are the persistent-store
     /// NetMgmt routes plus active-store NetMgmt routes whose prefix and next hop match no
-    /// persistent one. Observed routes are the active non-NetMgmt routes. Observed addresses leave
-    /// out the Manual and WellKnown origins. Static DNS comes from the interface's NameServer
+    /// persistent one; a route query that matches nothing raises ObjectNotFound under Stop, which
+    /// counts as no routes. Observed routes are the active non-NetMgmt routes. Observed addresses
+    /// leave out the Manual and WellKnown origins. Static DNS comes from the interface's NameServer
     /// registry value, where a blank value means automatic. Wrapping rows in @() keeps the output a
     /// JSON array even for zero or one adapter.
     /// </summary>
@@ -53,9 +54,9 @@ public sealed class NicStateReader : INicStateReader
 "    $o.manualAddresses = @($all | Where-Object { $_.PrefixOrigin -eq 'Manual' } | ForEach-Object { [ordered]@{ address = $_.IPAddress; prefixLength = [int]$_.PrefixLength; skipAsSource = [bool]$_.SkipAsSource } });\n" +
 "    $o.observedAddresses = @($all | Where-Object { $_.PrefixOrigin -ne 'Manual' -and $_.PrefixOrigin -ne 'WellKnown' } | ForEach-Object { [ordered]@{ address = $_.IPAddress; prefixLength = [int]$_.PrefixLength; skipAsSource = [bool]$_.SkipAsSource } });\n" +
 "  } catch { $o.addressError = $_.Exception.Message };\n" +
-"  try { $rt = @(Get-NetRoute -InterfaceIndex $i -AddressFamily $fam -PolicyStore PersistentStore -ErrorAction Stop | Where-Object { $_.Protocol -eq 'NetMgmt' });\n" +
+"  try { $rt = @(try { Get-NetRoute -InterfaceIndex $i -AddressFamily $fam -PolicyStore PersistentStore -ErrorAction Stop | Where-Object { $_.Protocol -eq 'NetMgmt' } } catch { if ($_.CategoryInfo.Category -ne 'ObjectNotFound') { throw } });\n" +
 "    $o.manualRoutes = @($rt | ForEach-Object { [ordered]@{ destinationPrefix = $_.DestinationPrefix; nextHop = [string]$_.NextHop; routeMetric = [long]$_.RouteMetric; store = 'PersistentStore'; publish = $_.Publish.ToString(); validLifetime = [string]$_.ValidLifetime; preferredLifetime = [string]$_.PreferredLifetime } });\n" +
-"    $ar = @(Get-NetRoute -InterfaceIndex $i -AddressFamily $fam -PolicyStore ActiveStore -ErrorAction Stop);\n" +
+"    $ar = @(try { Get-NetRoute -InterfaceIndex $i -AddressFamily $fam -PolicyStore ActiveStore -ErrorAction Stop } catch { if ($_.CategoryInfo.Category -ne 'ObjectNotFound') { throw } });\n" +
 "    $activeManual = @($ar | Where-Object { $_.Protocol -eq 'NetMgmt' });\n" +
 "    $o.manualRoutes += @($activeManual | ForEach-Object { $route = $_; $duplicate = @($rt | Where-Object { $_.DestinationPrefix -eq $route.DestinationPrefix -and [string]$_.NextHop -eq [string]$route.NextHop }); if ($duplicate.Count -eq 0) { [ordered]@{ destinationPrefix = $_.DestinationPrefix; nextHop = [string]$_.NextHop; routeMetric = [long]$_.RouteMetric; store = 'ActiveStore'; publish = $_.Publish.ToString(); validLifetime = [string]$_.ValidLifetime; preferredLifetime = [string]$_.PreferredLifetime } } });\n" +
 "    $ar = @($ar | Where-Object { $_.Protocol -ne 'NetMgmt' });\n" +

@@ -98,6 +98,7 @@ public sealed class NicStateReaderStandInTests : StandInTest
         Assert.Equal(("2001:db8:100::", 56, "fe80::1", "persistent", "yes", true), (route.Destination, route.PrefixLength, route.NextHop, route.Store, route.Publish, route.ValidLifetimeSeconds.IsInfinite));
         Assert.Equal([true, true, true], new[] { test.Ipv6.Ip.Advertising.Value, test.Ipv6.Ip.ManagedAddress.Value, test.Ipv6.Ip.OtherStateful.Value });
         Assert.True(test.Bridge is { IsKnown: true, Value: null });
+        Assert.True(office.Ipv4.Ip.ManualRoutes is { IsKnown: true, Value.Count: 0 });
         Assert.Equal("auto", office.Ipv4.Dns.Assignment.Value);
         Assert.Equal(["192.168.10.1"], office.Ipv4.Observed.Value!.DnsServers);
         Assert.Equal("192.168.10.23", Assert.Single(office.Ipv4.Observed.Value.Addresses).Address);
