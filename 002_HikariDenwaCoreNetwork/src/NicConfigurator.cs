@@ -448,9 +448,9 @@ public sealed class NicConfigurator(NicCommandMode mode = NicCommandMode.Direct,
         var bytes = IPAddress.Parse(address).GetAddressBytes();
         // Example: 2001:db8:1234:5678::1 with length 52 gives 6 whole bytes and 4 remaining bits.
         // Bytes 7 to 15 are zeroed, and byte 6 (0x56) is masked to 0x50.
-        var tailBytes = prefixLength / 8;
+        var wholeBytes = prefixLength / 8;
         var remainder = prefixLength % 8;
-        for (var i = tailBytes + (remainder > 0 ? 1 : 0); i < bytes.Length; i++)
+        for (var i = wholeBytes + (remainder > 0 ? 1 : 0); i < bytes.Length; i++)
         {
             bytes[i] = 0;
         }
@@ -460,7 +460,7 @@ public sealed class NicConfigurator(NicCommandMode mode = NicCommandMode.Direct,
             // With 4 remaining bits, 0xFF << 4 is 0xFF0, which casts to 0xF0 and keeps the top 4
             // bits.
             byte keepMask = (byte)(0xFF << (8 - remainder));
-            bytes[tailBytes] &= keepMask;
+            bytes[wholeBytes] &= keepMask;
         }
 
         return $"{new IPAddress(bytes)}/{prefixLength}";

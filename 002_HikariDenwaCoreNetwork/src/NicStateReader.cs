@@ -231,8 +231,8 @@ public sealed class NicStateReader : INicStateReader
     private static Item<T> Unknown<T>(string reason) => Item<T>.Unknown(reason.Length > 256 ? reason[..256] : reason);
     private static AddressSetting ToAddress(RawAddress a)
     {
-        var family = RecordValidator.IsIp(a.Address, 4) ? 32 : RecordValidator.IsIp(a.Address, 6) ? 128 : -1;
-        if (a.PrefixLength < 0 || a.PrefixLength > family) throw new FormatException("アドレスまたはプレフィックスが不正");
+        var maxLength = RecordValidator.IsIp(a.Address, 4) ? 32 : RecordValidator.IsIp(a.Address, 6) ? 128 : -1;
+        if (a.PrefixLength < 0 || a.PrefixLength > maxLength) throw new FormatException("アドレスまたはプレフィックスが不正");
         return new AddressSetting { Address = a.Address, PrefixLength = a.PrefixLength, SkipAsSource = a.SkipAsSource };
     }
 
@@ -281,10 +281,10 @@ public sealed class NicStateReader : INicStateReader
         if (slash < 0 || !int.TryParse(destinationPrefix![(slash + 1)..], out var length))
             throw new FormatException("経路プレフィックスが不明");
         var destination = destinationPrefix![..slash];
-        // An unparsable destination gets family -1, so every length fails the range check and the
+        // An unparsable destination gets maxLength -1, so every length fails the range check and the
         // route is rejected.
-        var family = RecordValidator.IsIp(destination, 4) ? 32 : RecordValidator.IsIp(destination, 6) ? 128 : -1;
-        if (length < 0 || length > family) throw new FormatException("経路プレフィックスが不正");
+        var maxLength = RecordValidator.IsIp(destination, 4) ? 32 : RecordValidator.IsIp(destination, 6) ? 128 : -1;
+        if (length < 0 || length > maxLength) throw new FormatException("経路プレフィックスが不正");
         return (destination, length);
     }
     /// <summary>

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         var bridges = await Task.Run(BridgeController.List);
         _bridges = bridges;
 
-        var worklessCount = adapters.Count(a => !a.IsPresent && !a.HasWorkArtifacts);
+        var hiddenCount = adapters.Count(a => !a.IsPresent && !a.HasWorkArtifacts);
         var all = adapters.Where(a => a.IsPresent || a.HasWorkArtifacts).Select(a => new NicRow(a)).ToList();
         var wire = Sort(all.Where(r => r.State.IsWorkWire));
         var other = Sort(all.Where(r => !r.State.IsWorkWire));
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         RestoreSelection(selectedName, wire, other);
         UpdateTabHeaders(wire, other);
         UpdateBridgePanel();
-        UpdateSummary(all, worklessCount);
+        UpdateSummary(all, hiddenCount);
         SetBusy(false);
     }
 

@@ -108,12 +108,12 @@ public sealed class NicRow
             return "(なし)";
         }
 
-        var manual = addresses.Where(a => a.IsLeftover).ToList();
+        var leftovers = addresses.Where(a => a.IsLeftover).ToList();
         var others = addresses.Where(a => !a.IsLeftover).ToList();
 
         // Leftover addresses are always shown in full and don't use up keepOthers. Example: 2
         // leftovers and 5 others with keepOthers 3 show 5 addresses plus "ほか2件".
-        var shown = manual.Concat(others.Take(keepOthers))
+        var shown = leftovers.Concat(others.Take(keepOthers))
             .Select(a => a.IsAnycast ? a.ToString() : $"{a}（{OriginJa(a.Origin)}）");
 
         // Only non-leftover addresses count toward the overflow count; when keepOthers is at least
