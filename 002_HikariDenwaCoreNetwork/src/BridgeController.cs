@@ -146,7 +146,7 @@ public sealed class BridgeController
         // 2本とも入ったことを確認し、入らなかった方を名指しで足す。
         // 片方だけ組み込まれた状態では、2本が別々の配線に
         // 分かれて主装置が見えない。
-        var note = (string?)null;
+        string? note = null;
         if (!WaitForBothMembers(bridge, first, second))
         {
             AddMissingMembers(bridge, first, second);

@@ -165,7 +165,7 @@ public static class NicInspector
     public static IReadOnlyList<NicState> Enumerate()
     {
         var result = CommandRunner.RunPowerShell(FlatQueryScript, TimeSpan.FromSeconds(60));
-        // Empty output and unparsable JSON (155) both give an empty list, the same as a PC with no
+        // Empty output and unparsable JSON both give an empty list, the same as a PC with no
         // adapters. Callers cannot tell these apart.
         if (string.IsNullOrWhiteSpace(result.Output))
         {

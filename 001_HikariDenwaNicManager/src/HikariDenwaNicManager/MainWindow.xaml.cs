@@ -1,10 +1,6 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Input;
-using Environment = System.Environment;
 using HikariDenwa.Core.Network;
 using HikariDenwa.Core.Theme;
 
@@ -35,8 +31,7 @@ public partial class MainWindow : Window
 
         var selectedName = Selected?.Name;
         var adapters = await NicInspector.EnumerateAsync();
-        var bridges = await Task.Run(BridgeController.List);
-        _bridges = bridges;
+        _bridges = await Task.Run(BridgeController.List);
 
         var hiddenCount = adapters.Count(a => !a.IsPresent && !a.HasWorkArtifacts);
         var all = adapters.Where(a => a.IsPresent || a.HasWorkArtifacts).Select(a => new NicRow(a)).ToList();
